@@ -1,0 +1,3 @@
+namespace Quarario.Core;
+
+public sealed record MigrationResult(MigrationOutcome Outcome, int Files, long Bytes, string? Error);
