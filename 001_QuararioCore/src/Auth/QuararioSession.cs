@@ -154,6 +154,8 @@ public sealed class QuararioSession
 /// <summary>Henüz onaylanmadı; uygulama beklemeye devam eder.</summary>
 public sealed class AuthorizationPendingException : Exception
 {
+    public AuthorizationPendingException(bool slowDown = false) => SlowDown = slowDown;
+
     public bool SlowDown { get; }
 }
 

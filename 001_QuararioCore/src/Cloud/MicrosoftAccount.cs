@@ -7,15 +7,6 @@ using Quarario.Core.Localization;
 
 namespace Quarario.Core.Cloud;
 
-public sealed class MicrosoftPendingLogin
-{
-    [JsonPropertyName("device_code")] public string DeviceCode { get; set; } = "";
-    [JsonPropertyName("user_code")] public string UserCode { get; set; } = "";
-    [JsonPropertyName("verification_uri")] public string VerificationUri { get; set; } = "https://microsoft.com/devicelogin";
-    [JsonPropertyName("interval")] public int Interval { get; set; } = 5;
-    [JsonPropertyName("expires_in")] public int ExpiresIn { get; set; } = 900;
-}
-
 public sealed class MicrosoftAccount
 {
     private const string Authority = "https://login.microsoftonline.com/common/oauth2/v2.0";

@@ -1,0 +1,7 @@
+namespace Quarario.Core;
+
+public enum MigrationOutcome
+{
+    Succeeded,
+    Failed,
+}
