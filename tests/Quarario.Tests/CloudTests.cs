@@ -1,5 +1,12 @@
+using System.Net;
+using System.Security.Cryptography;
 using System.Text.Json;
+using Quarario.Core.Auth;
 using Quarario.Core.Cloud;
+using Quarario.Core.Localization;
+using Quarario.Core.Model;
+using Quarario.Core.Ntfs;
+using Quarario.Stubs;
 
 namespace Quarario.Tests;
 
@@ -36,5 +43,121 @@ public sealed class CloudTests
     {
         Assert.False(OneDriveClient.Verify(Item(5, """ "sha1Hash":"ABCD" """), 5, "", "").Verified);
         Assert.False(OneDriveClient.Verify(Item(5, ""), 5, "abcd", "ef01").Verified);
+    }
+}
+
+public sealed class OneDriveTests
+{
+    [Fact]
+    public async Task OneDriveConnectsRefreshesAndDisconnects()
+    {
+        using var folder = new TempFolder();
+        var store = new TokenStore(folder.File("onedrive.dat"));
+        var cloud = await SignIn.OneDriveAsync(new HttpClient(new MicrosoftStandIn()), store);
+        Assert.Equal(new CloudStatus("connected", MicrosoftStandIn.AccountName, MicrosoftStandIn.AccountEmail), cloud.Status());
+
+        var stored = store.Get()!;
+        stored.ExpiresAt = 0;
+        store.Put(stored);
+        var token = await cloud.AccessTokenAsync();
+        Assert.Equal(TokenState.Ready, token.State);
+        Assert.NotEqual(stored.AccessToken, token.Value);
+        Assert.Equal(MicrosoftStandIn.AccountName, store.Get()!.Name);
+
+        cloud.Disconnect();
+        Assert.Equal(CloudStatus.Disconnected, cloud.Status());
+        Assert.Equal(TokenState.SignedOut, (await cloud.AccessTokenAsync()).State);
+    }
+
+    [Fact]
+    public async Task FailingProfileStillConnects()
+    {
+        using var folder = new TempFolder();
+        var microsoft = new HttpClient(new MicrosoftStandIn());
+        var graph = new HttpClient(new Scripted(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError)));
+
+        var cloud = await SignIn.OneDriveAsync(microsoft, new TokenStore(folder.File("onedrive.dat")), graph);
+
+        Assert.Equal(new CloudStatus("connected", null, null), cloud.Status());
+    }
+
+    private static async Task<(MicrosoftStandIn Server, string UploadUrl)> UploadSessionAsync(TempFolder folder, string name)
+    {
+        var server = new MicrosoftStandIn();
+        var microsoft = new HttpClient(server);
+        var cloud = await SignIn.OneDriveAsync(microsoft, new TokenStore(folder.File("onedrive.dat")));
+        return (server, await SignIn.UploadUrlAsync(microsoft, cloud, name));
+    }
+
+    [Fact]
+    public async Task FileLargerThanAChunkArrivesWholeAndVerified()
+    {
+        using var folder = new TempFolder();
+        var bytes = RandomNumberGenerator.GetBytes(OneDriveUploader.ChunkBytes + 1000);
+        File.WriteAllBytes(folder.File("photo.jpg"), bytes);
+        var (server, uploadUrl) = await UploadSessionAsync(folder, "photo.jpg");
+        var progress = new List<long>();
+
+        using var source = new FileRecoverySource(folder.File("photo.jpg"));
+        var outcome = await new OneDriveUploader(new HttpClient(server)).UploadAsync(source, uploadUrl, new SyncProgress(progress.Add));
+
+        Assert.Equal(new UploadOutcome("photo.jpg", bytes.Length, true), outcome);
+        Assert.Equal([OneDriveUploader.ChunkBytes, bytes.Length], progress);
+    }
+
+    [Fact]
+    public async Task FailingChunkIsRetriedAndStillVerified()
+    {
+        using var folder = new TempFolder();
+        var (server, uploadUrl) = await UploadSessionAsync(folder, "a.txt");
+        var puts = 0;
+        var flaky = new Scripted(request => request.Method == HttpMethod.Put && ++puts == 1
+            ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) : null, server);
+
+        var uploader = new OneDriveUploader(new HttpClient(flaky)) { RetryDelay = TimeSpan.Zero };
+        var outcome = await uploader.UploadAsync(new BytesRecoverySource("hello"u8.ToArray()), uploadUrl);
+
+        Assert.Equal(new UploadOutcome("a.txt", 5, true), outcome);
+        Assert.Equal(2, puts);
+    }
+
+    [Fact]
+    public async Task ChunkTheServerAlreadyHasIsSkippedAndNotVerified()
+    {
+        var puts = 0;
+        var server = new Scripted(_ => ++puts == 1
+            ? Scripted.Json(HttpStatusCode.Accepted, """{"nextExpectedRanges":["6-9"]}""")
+            : Scripted.Json(HttpStatusCode.Created, """{"name":"a.txt","size":10,"file":{"hashes":{"sha1Hash":"00"}}}"""));
+
+        var outcome = await new OneDriveUploader(new HttpClient(server)).UploadAsync(new BytesRecoverySource(new byte[10]), "https://upload.invalid/1");
+
+        Assert.Equal(new UploadOutcome("a.txt", 10, false), outcome);
+        Assert.Equal("bytes 6-9/10", server.Requests[1].Content!.Headers.ContentRange!.ToString());
+    }
+
+    [Fact]
+    public async Task FullOneDriveIsOutOfSpace()
+    {
+        var server = new Scripted(_ => new HttpResponseMessage(HttpStatusCode.InsufficientStorage));
+
+        var full = await Assert.ThrowsAsync<CloudException>(() =>
+            new OneDriveUploader(new HttpClient(server)).UploadAsync(new BytesRecoverySource(new byte[10]), "https://upload.invalid/1"));
+
+        Assert.Equal(Strings.Get("cloud.out_of_space"), full.Message);
+    }
+
+    [Fact]
+    public async Task FileOffAnImageUploads()
+    {
+        using var folder = new TempFolder();
+        var image = Enumerable.Range(0, 64).Select(i => (byte)i).ToArray();
+        File.WriteAllBytes(folder.File("volume.img"), image);
+        var (server, uploadUrl) = await UploadSessionAsync(folder, "found.bin");
+
+        using var volume = new RawVolume(folder.File("volume.img"));
+        using var source = new MftRecoverySource(volume, [new DataRun(5, 2), new DataRun(1, 1)], 20, 8);
+        var outcome = await new OneDriveUploader(new HttpClient(server)).UploadAsync(source, uploadUrl);
+
+        Assert.Equal(new UploadOutcome("found.bin", 20, true), outcome);
     }
 }
