@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Quarario.Core.Auth;
 using Quarario.Core.Cloud;
-using Quarario.Core.Localization;
 using Quarario.Core.Model;
 using Quarario.Core.Ntfs;
 using Quarario.Stubs;
@@ -135,15 +134,19 @@ public sealed class OneDriveTests
         Assert.Equal("bytes 6-9/10", server.Requests[1].Content!.Headers.ContentRange!.ToString());
     }
 
-    [Fact]
-    public async Task FullOneDriveIsOutOfSpace()
+    [Theory]
+    [InlineData(HttpStatusCode.InsufficientStorage, 1, "There is not enough free space in your OneDrive.")]
+    [InlineData(HttpStatusCode.ServiceUnavailable, 5, "The upload could not be completed.")]
+    [InlineData(HttpStatusCode.Forbidden, 1, "OneDrive refused the request (HTTP 403). denied")]
+    public async Task FailedUploadSaysWhy(HttpStatusCode status, int puts, string message)
     {
-        var server = new Scripted(_ => new HttpResponseMessage(HttpStatusCode.InsufficientStorage));
+        var server = new Scripted(_ => new HttpResponseMessage(status) { Content = new StringContent("denied") });
+        var uploader = new OneDriveUploader(new HttpClient(server)) { RetryDelay = TimeSpan.Zero };
 
-        var full = await Assert.ThrowsAsync<CloudException>(() =>
-            new OneDriveUploader(new HttpClient(server)).UploadAsync(new BytesRecoverySource(new byte[10]), "https://upload.invalid/1"));
+        var failed = await Assert.ThrowsAsync<CloudException>(() => uploader.UploadAsync(new BytesRecoverySource(new byte[10]), "https://upload.invalid/1"));
 
-        Assert.Equal(Strings.Get("cloud.out_of_space"), full.Message);
+        Assert.Equal(message, failed.Message);
+        Assert.Equal(puts, server.Requests.Count(request => request.Method == HttpMethod.Put));
     }
 
     [Fact]
