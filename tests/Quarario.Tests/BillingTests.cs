@@ -29,14 +29,14 @@ public sealed class BillingTests
         var hub = new HttpClient(server);
         var session = await SignIn.HubAsync(hub, new TokenStore(folder.File("session.dat")));
         server.SetEntitlement(true, "trialing", DateTimeOffset.UtcNow.AddDays(2.5));
-        Entitlement Check(HttpClient relay) =>
-            new EntitlementChecker(new RelayClient(session, relay), folder.File("entitlement.json")).CurrentAsync().Result;
+        Task<Entitlement> Check(HttpClient relay) =>
+            new EntitlementChecker(new RelayClient(session, relay), folder.File("entitlement.json")).CurrentAsync();
 
-        var trial = Check(hub);
+        var trial = await Check(hub);
         Assert.Equal((true, true, 3, false), (trial.Active, trial.IsTrial, trial.TrialDaysLeft(), trial.FromCache));
 
-        var failing = Check(new HttpClient(new Scripted(_ => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable))));
-        var unreachable = Check(new HttpClient(new Scripted(_ => null)));
+        var failing = await Check(new HttpClient(new Scripted(_ => new HttpResponseMessage(HttpStatusCode.ServiceUnavailable))));
+        var unreachable = await Check(new HttpClient(new Scripted(_ => null)));
         foreach (var cached in new[] { failing, unreachable })
             Assert.Equal((true, "trialing", true), (cached.Active, cached.Status, cached.FromCache));
 
@@ -44,7 +44,7 @@ public sealed class BillingTests
         try
         {
             QuararioOptions.OfflineGraceHours = 0;
-            var expired = Check(new HttpClient(new Scripted(_ => null)));
+            var expired = await Check(new HttpClient(new Scripted(_ => null)));
             Assert.Equal(("unreachable", false), (expired.Status, expired.FromCache));
         }
         finally
