@@ -50,7 +50,8 @@ public sealed class ElevatedRunner
         {
             TryDelete(jobPath);
             TryDelete(resultPath);
-            TryDelete(cancelPath);
+            // On cancel the file stays: the helper polls for it, and only then stops.
+            if (!cancellationToken.IsCancellationRequested) TryDelete(cancelPath);
         }
     }
 
@@ -134,7 +135,8 @@ public sealed class ElevatedRunner
                 throw new InvalidOperationException(Strings.Get("elevation.died", process.ExitCode));
             }
 
-            await Task.Delay(500, cancellationToken);
+            // A cancel ends the wait without throwing, so the loop's top writes the cancel file first.
+            await Task.WhenAny(Task.Delay(500, cancellationToken));
         }
     }
 

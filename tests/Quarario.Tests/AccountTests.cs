@@ -102,6 +102,19 @@ public sealed class AccountTests
     }
 
     [Fact]
+    public async Task GatewayErrorPageDuringRefreshKeepsTheCurrentToken()
+    {
+        using var folder = new TempFolder();
+        var store = new TokenStore(folder.File("session.dat"));
+        store.Put(new StoredSession { AccessToken = "old", RefreshToken = "r", ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60 });
+        var hub = new HttpClient(new Scripted(_ => new HttpResponseMessage(HttpStatusCode.BadGateway) { Content = new StringContent("<html>Bad Gateway</html>") }));
+
+        var token = await new QuararioSession(store, new PrivedorAccounts(hub)).AccessTokenAsync();
+
+        Assert.Equal(new AccessToken(TokenState.Ready, "old"), token);
+    }
+
+    [Fact]
     public async Task LockedStoreGivesALockedToken()
     {
         using var folder = new TempFolder();

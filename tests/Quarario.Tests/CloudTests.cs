@@ -80,6 +80,19 @@ public sealed class OneDriveTests
         Assert.Equal(new CloudStatus("connected", null, null), cloud.Status());
     }
 
+    [Fact]
+    public async Task GatewayErrorPageDuringRefreshKeepsTheCurrentToken()
+    {
+        using var folder = new TempFolder();
+        var store = new TokenStore(folder.File("onedrive.dat"));
+        store.Put(new StoredSession { AccessToken = "old", RefreshToken = "r", ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 60 });
+        var microsoft = new HttpClient(new Scripted(_ => new HttpResponseMessage(HttpStatusCode.BadGateway)));
+
+        var token = await new CloudSession(store, new MicrosoftAccount(microsoft), new OneDriveClient(microsoft)).AccessTokenAsync();
+
+        Assert.Equal(new AccessToken(TokenState.Ready, "old"), token);
+    }
+
     private static async Task<(MicrosoftStandIn Server, string UploadUrl)> UploadSessionAsync(TempFolder folder, string name)
     {
         var server = new MicrosoftStandIn();

@@ -251,6 +251,8 @@ public sealed class PrivedorAccounts
         var response = await _http.PostAsync(Url("/oauth/token"), new FormUrlEncodedContent(form), cancellationToken)
             .ConfigureAwait(false);
         var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+        // JSON olmayan hata cevabı (ör. ağ geçidinin hata sayfası) ağ hatası sayılır.
+        if (!response.IsSuccessStatusCode && !body.TrimStart().StartsWith('{')) response.EnsureSuccessStatusCode();
         using var document = JsonDocument.Parse(body);
         var root = document.RootElement;
 

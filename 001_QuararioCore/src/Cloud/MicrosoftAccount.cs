@@ -55,6 +55,8 @@ public sealed class MicrosoftAccount
     {
         using var response = await _http.PostAsync(Authority + "/token", new FormUrlEncodedContent(form), cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
+        // An error answer that is not JSON (a gateway's error page, say) counts as a network failure.
+        if (!response.IsSuccessStatusCode && !body.TrimStart().StartsWith('{')) response.EnsureSuccessStatusCode();
         using var document = JsonDocument.Parse(body);
         var root = document.RootElement;
 
