@@ -1,0 +1,3 @@
+namespace Quarario.Core.Cloud;
+
+public sealed class CloudException(string message) : Exception(message);
