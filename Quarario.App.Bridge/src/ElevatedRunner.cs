@@ -123,7 +123,7 @@ public sealed class ElevatedRunner
                 if (lastStatus == "done") return last!.Value.GetProperty("data");
                 if (lastStatus == "error")
                 {
-                    var message = last is { } fail2 && fail2.TryGetProperty("message", out var m)
+                    var message = last is { } fail && fail.TryGetProperty("message", out var m)
                         ? m.GetString() ?? Strings.Get("elevation.unknown_error")
                         : Strings.Get("elevation.unknown_error");
                     throw new InvalidOperationException(message);
